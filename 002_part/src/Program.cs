@@ -184,7 +184,8 @@ internal static class Program {
       // Encoding.Unicode writes a UTF-16 byte order mark, so PowerShell reads non-ASCII characters
       // in the install path correctly.
       File.WriteAllText(cleanup, script, Encoding.Unicode);
-      Process.Start(new ProcessStartInfo("powershell.exe", "-NoProfile -ExecutionPolicy Bypass -WindowStyle Hidden -File \"" + cleanup + "\"") { UseShellExecute = false, CreateNoWindow = true });
+      // It runs outside the install folder, which PowerShell will not remove while standing in it.
+      Process.Start(new ProcessStartInfo("powershell.exe", "-NoProfile -ExecutionPolicy Bypass -WindowStyle Hidden -File \"" + cleanup + "\"") { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = Path.GetTempPath() });
     } catch {}
     if (!silent) {
       MessageBox.Show(
