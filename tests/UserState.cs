@@ -21,8 +21,16 @@ namespace BMusic.Tests
         protected const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
         protected const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\BMusic";
         protected static readonly string DesktopLink = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "B·Music.lnk");
-        private readonly bool hadDataDir = Directory.Exists(InstallerEngine.DataDir);
+        private static readonly string SavedData = InstallerEngine.DataDir + ".saved-by-test";
         private readonly string temp = Path.Combine(Path.GetTempPath(), "bmusic-test-" + Guid.NewGuid().ToString("N"));
+
+        /// <summary>
+        /// Each test starts without a data folder; the user's own is put back afterwards.
+        /// </summary>
+        protected UserState()
+        {
+            if (Directory.Exists(InstallerEngine.DataDir)) Directory.Move(InstallerEngine.DataDir, SavedData);
+        }
 
         protected string NewDir(string name)
         {
@@ -72,7 +80,8 @@ namespace BMusic.Tests
             Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, false);
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\BMusicDesktop")) key.DeleteValue("ForceUpdateCheck", false);
             File.Delete(DesktopLink);
-            if (!hadDataDir && Directory.Exists(InstallerEngine.DataDir)) Directory.Delete(InstallerEngine.DataDir, true);
+            if (Directory.Exists(InstallerEngine.DataDir)) Directory.Delete(InstallerEngine.DataDir, true);
+            if (Directory.Exists(SavedData)) Directory.Move(SavedData, InstallerEngine.DataDir);
             if (Directory.Exists(temp)) Directory.Delete(temp, true);
         }
     }
