@@ -55,7 +55,7 @@ namespace BMusic.Tests
         }
 
         [Fact]
-        public void CloseHidesToTrayOnlyWhenPreferenceSaysSo()
+        public void CloseHidesToTrayOnlyWhenPreferenceSaysSoAndShowBringsItBack()
         {
             SaveCloseToTray(true);
             MainForm form = new MainForm();
@@ -64,7 +64,12 @@ namespace BMusic.Tests
             Application.DoEvents();
             Assert.False(form.IsDisposed);
             Assert.False(form.Visible);
-            // The tray menu's first item opens the window again.
+            // A second start's broadcast shows it, as does the tray menu's first item.
+            Call(typeof(MainForm), form, "WndProc", Message.Create(form.Handle, (int)global::Program.ShowExistingMessage, IntPtr.Zero, IntPtr.Zero));
+            Assert.True(form.Visible);
+            form.Close();
+            Application.DoEvents();
+            Assert.False(form.Visible);
             Get<NotifyIcon>(form, "tray").ContextMenuStrip.Items[0].PerformClick();
             Assert.True(form.Visible);
             SaveCloseToTray(false);

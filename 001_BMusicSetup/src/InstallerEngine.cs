@@ -19,7 +19,7 @@ namespace BMusicSetup
         /// <summary>
         /// The argument with which the app starts in the tray without showing its window.
         /// </summary>
-        internal const string TrayArg = "--tray";
+        private const string TrayArg = "--tray";
 
         private static string LocalAppData
         {
