@@ -120,9 +120,9 @@ namespace BMusicSetup
 
             progress(70, "正在迁移登录状态…");
             string old = FindOldInstall(dir);
+            string oldState = old == "" ? "" : Path.Combine(old, Payload.ExeName + ".WebView2");
             string loginState = Path.Combine(DataDir, "WebView2");
-            if (old != "" && Directory.Exists(Path.Combine(old, "BetterMusic.exe.WebView2")) && !Directory.Exists(loginState))
-                CopyDir(Path.Combine(old, "BetterMusic.exe.WebView2"), loginState);
+            if (oldState != "" && Directory.Exists(oldState) && !Directory.Exists(loginState)) CopyDir(oldState, loginState);
 
             progress(76, "正在保存偏好设置…");
             SaveCloseToTray(closeTray);
