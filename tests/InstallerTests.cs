@@ -77,6 +77,8 @@ namespace BMusic.Tests
                 Get<RoundButton>(form, "btnCancel").PerformClick();
                 Call(typeof(Control), Get<IconButton>(form, "btnClose"), "OnClick", EventArgs.Empty);
                 Call(typeof(Control), form, "OnKeyDown", new KeyEventArgs(Keys.Escape));
+                // The system close (Alt+F4) reaches the form as a plain Close.
+                form.Close();
                 Application.DoEvents();
                 Assert.False(form.IsDisposed);
                 Set(form, "installing", false);

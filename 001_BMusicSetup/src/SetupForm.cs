@@ -46,7 +46,7 @@ namespace BMusicSetup
 
         /// <summary>
         /// True only while the worker thread runs. It makes Escape, the close button, Cancel, Back
-        /// and Next ignore input.
+        /// and Next ignore input, and the form refuse to close.
         /// </summary>
         private bool installing;
         /// <summary>
@@ -143,6 +143,12 @@ namespace BMusicSetup
             {
                 // Escape does nothing while installing.
                 if (e.KeyCode == Keys.Escape && !installing) Close();
+            };
+            // The system close (Alt+F4) bypasses the buttons, so closing is refused here too while
+            // the worker still reports to the form.
+            FormClosing += (s, e) =>
+            {
+                if (installing) e.Cancel = true;
             };
         }
 
