@@ -23,9 +23,7 @@ internal class MainForm : Form {
     ClientSize = new Size(960, 640);
     StartPosition = FormStartPosition.CenterScreen;
     try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch {}
-    foreach (string arg in Environment.GetCommandLineArgs()) {
-      if (string.Equals(arg, TrayArg, StringComparison.OrdinalIgnoreCase)) startHidden = true;
-    }
+    startHidden = Program.HasArg(Environment.GetCommandLineArgs(), TrayArg);
     ContextMenuStrip menu = new ContextMenuStrip();
     menu.Items.Add("打开 B·Music", null, delegate { ShowFromTray(); });
     menu.Items.Add("卸载 B·Music", null, delegate {

@@ -117,7 +117,7 @@ internal static class Program {
     return false;
   }
 
-  private static bool HasArg(string[] args, string name) {
+  internal static bool HasArg(string[] args, string name) {
     if (args == null) return false;
     foreach (string item in args) {
       if (string.Equals(item, name, StringComparison.OrdinalIgnoreCase)) return true;
