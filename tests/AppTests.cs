@@ -9,12 +9,6 @@ namespace BMusic.Tests
 {
     public class AppTests : UserState
     {
-        private static void SaveCloseToTray(bool closeTray)
-        {
-            Directory.CreateDirectory(InstallerEngine.DataDir);
-            File.WriteAllText(Path.Combine(InstallerEngine.DataDir, "settings.ini"), "CloseToTray=" + closeTray + "\n");
-        }
-
         /// <summary>
         /// Runs code on the UI thread once a form of type T is open.
         /// </summary>
@@ -57,7 +51,7 @@ namespace BMusic.Tests
         [Fact]
         public void CloseHidesToTrayOnlyWhenPreferenceSaysSoAndShowBringsItBack()
         {
-            SaveCloseToTray(true);
+            InstallerEngine.SaveCloseToTray(true);
             MainForm form = new MainForm();
             form.Show();
             form.Close();
@@ -72,7 +66,7 @@ namespace BMusic.Tests
             Assert.False(form.Visible);
             Get<NotifyIcon>(form, "tray").ContextMenuStrip.Items[0].PerformClick();
             Assert.True(form.Visible);
-            SaveCloseToTray(false);
+            InstallerEngine.SaveCloseToTray(false);
             form.Close();
             Application.DoEvents();
             Assert.True(form.IsDisposed);

@@ -82,7 +82,7 @@ namespace BMusicSetup
             return true;
         }
 
-        private static void SaveCloseToTray(bool closeTray)
+        internal static void SaveCloseToTray(bool closeTray)
         {
             StringBuilder text = new StringBuilder();
             if (File.Exists(SettingsFile))
