@@ -239,7 +239,7 @@ namespace BMusicSetup
         private void BuildSteps()
         {
             steps = new StepBar();
-            steps.Bounds = new Rectangle(40, HeaderH + 20, W - 80, 30);
+            steps.Bounds = new Rectangle(ContentX, HeaderH + 20, ContentW, 30);
             steps.Step = 0;
             Controls.Add(steps);
         }
