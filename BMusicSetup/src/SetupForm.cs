@@ -18,13 +18,13 @@ namespace BMusicSetup
         private const int H = 600;
         private static readonly Color Bg = Color.White;          // 整体纯白底
         private static readonly Color Card = Color.White;        // 选项行也是纯白
-        private static readonly Color Line = Color.FromArgb(228, 207, 213);
-        private static readonly Color TextColor = Color.FromArgb(24, 19, 21);
-        private static readonly Color SubColor = Color.FromArgb(88, 77, 81);
-        private static readonly Color Accent = Color.FromArgb(225, 29, 46);      // 主红
-        private static readonly Color AccentSoft = Color.FromArgb(252, 227, 232);
+        internal static readonly Color Line = Color.FromArgb(228, 207, 213);
+        internal static readonly Color TextColor = Color.FromArgb(24, 19, 21);
+        internal static readonly Color SubColor = Color.FromArgb(88, 77, 81);
+        internal static readonly Color Accent = Color.FromArgb(225, 29, 46);      // 主红
+        internal static readonly Color AccentSoft = Color.FromArgb(252, 227, 232);
         private static readonly Color SoftBg = Color.FromArgb(253, 232, 237);    // 提示卡片底色
-        private static readonly Color Hover = Color.FromArgb(252, 241, 243);
+        internal static readonly Color Hover = Color.FromArgb(252, 241, 243);
 
         private readonly Font fTitle, fSub, fBody, fBodyBold, fLabel;
         private readonly Font fHint, fBrand, fBrandSub, fSmall, fPercent;
